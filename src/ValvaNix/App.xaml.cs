@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ValvaNix
+{
+    public partial class App : Application
+    {
+    }
+}
