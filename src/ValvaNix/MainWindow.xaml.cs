@@ -557,7 +557,7 @@ namespace ValvaNix
                     // bounded during long runs. Segments that are still referenced in
                     // dist_plots/pw_plots and the other lists are removed from the plot here, but
                     // they stay in those lists.
-                    DataPlot.Plot.PlottableList.RemoveAll(x => ((x as LinePlot)?.Start.X <= xMinLimited - 1000) ? (DataPlot.Plot.Remove(x), true).Item2 : false);
+                    DataPlot.Plot.PlottableList.RemoveAll(x => (x as LinePlot)?.Start.X <= xMinLimited - 1000);
 
                 }catch (Exception) { }
             }), null);
@@ -934,6 +934,25 @@ namespace ValvaNix
                 SerialPorts_PortsUpdated();
             }
             return IntPtr.Zero;
+        }
+        /// <summary>
+        /// 串口是否属于蓝牙枚举设备（注册表 BTHENUM 下各实例的 Device Parameters\PortName）
+        /// </summary>
+        private static bool IsBTHENUM(string? port)
+        {
+            using RegistryKey? bthenum = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\BTHENUM");
+            if (bthenum is null) return false;
+            foreach (string device in bthenum.GetSubKeyNames())
+            {
+                using RegistryKey? deviceKey = bthenum.OpenSubKey(device);
+                if (deviceKey is null) continue;
+                foreach (string instance in deviceKey.GetSubKeyNames())
+                {
+                    using RegistryKey? parameters = deviceKey.OpenSubKey(instance + @"\Device Parameters");
+                    if (parameters?.GetValue("PortName") is string name && name == port) return true;
+                }
+            }
+            return false;
         }
         #endregion
 

@@ -1,0 +1,63 @@
+// 替身：包源未提供 ScottPlot.WPF（及其依赖的 SkiaSharp.Views.WPF），
+// 此控件仅代替其中 MainWindow 使用的 WpfPlot：通过 ScottPlot 核心包把 Plot 渲染为位图并显示。
+using System.IO;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace ScottPlot.WPF
+{
+    /// <summary>
+    /// 显示 ScottPlot 图表的 WPF 控件（ScottPlot.WPF 的替身）
+    /// </summary>
+    public class WpfPlot : FrameworkElement
+    {
+        /// <summary>
+        /// 控件显示的图表
+        /// </summary>
+        public Plot Plot { get; } = new Plot();
+
+        /// <summary>
+        /// WPF 单位到渲染像素的比例；按控件自身尺寸渲染，故为 1
+        /// </summary>
+        public float DisplayScale { get; } = 1;
+
+        /// <summary>
+        /// 最近一次渲染得到的图像
+        /// </summary>
+        private BitmapImage? image;
+
+        /// <summary>
+        /// 按控件当前尺寸重新渲染图表并显示
+        /// </summary>
+        public void Refresh()
+        {
+            int width = (int)ActualWidth, height = (int)ActualHeight;
+            if (width <= 0 || height <= 0)
+                return;
+
+            BitmapImage bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.StreamSource = new MemoryStream(Plot.GetImageBytes(width, height, ImageFormat.Png));
+            bitmap.EndInit();
+            image = bitmap;
+            InvalidateVisual();
+        }
+
+        protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+        {
+            base.OnRenderSizeChanged(sizeInfo);
+            Refresh();
+        }
+
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            // 透明底色铺满整个区域，使鼠标事件在任何位置都能命中控件
+            Rect rect = new Rect(0, 0, ActualWidth, ActualHeight);
+            drawingContext.DrawRectangle(Brushes.Transparent, null, rect);
+            if (image is not null)
+                drawingContext.DrawImage(image, rect);
+        }
+    }
+}
