@@ -882,8 +882,9 @@ namespace PulseWidthCalibrationToolingApp
                     int Modbusid = message.data[35];
                     // 扩展字节，可能没有的情况
                     int ProtocolType = 1;
-                    // The protocol type defaults to 1 unless this test selects byte 36.
-                    if (message.data.Length == 36)
+                    // framelength counts header, length, command, payload and checksum: 41 for the
+                    // 36-byte payload, 42 when the protocol-type byte data[36] follows it.
+                    if (message.framelength >= 42)
                     {
                         ProtocolType = message.data[36];
                     }
@@ -2634,6 +2635,21 @@ namespace PulseWidthCalibrationToolingApp
         }
 
         /// <summary>
+        /// 恢复出厂设置
+        /// </summary>
+        public void SensoRestoreSettings()
+        {
+            Packet pack = new Packet()
+            {
+                cmd = (byte)CommandCode.SensoRestoreSettings, // 0x0F
+            };
+
+            //最新的数据包加入发送队列
+            CommandEntity cmd = new CommandEntity(pack, Utils.getTimeStamp());
+            send_queue.Enqueue(cmd);
+        }
+
+        /// <summary>
         /// 读取传感器配置
         /// </summary>
         public void GetSensorSettings()
@@ -3267,7 +3283,7 @@ namespace PulseWidthCalibrationToolingApp
                 this.temperature = fAPD_Temperature;
 
 
-                MainWindow.getInstance().UpdateSensorDataPlot(fDistance, fPulseWidth, fVelocity, fHvVoltage, fAPD_Temperature);
+                MainWindow.getInstance().UpdateSensorDataPlot(fDistance, fPulseWidth, fVelocity, fAPD_Temperature, fHvVoltage);
                 MainWindow.getInstance().UpdateSensorData(fDistance, fVelocity, fPulseWidth, fHvVoltage, fAPD_Temperature);
 
                 cache.Add(

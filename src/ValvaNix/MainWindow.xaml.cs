@@ -86,7 +86,8 @@ namespace ValvaNix
                 connections = new List<ConnectionType>
                 {
                     new() { Name = "GT协议", Control = new Rs232ConnectControl() },
-                    new() { Name = "Modbus", Control = new ModbusConnectControl() }
+                    new() { Name = "Modbus", Control = new ModbusConnectControl() },
+                    new() { Name = "SSI Converter", Control = new SSIConnectControl() }
                 };
                 // Setting SelectedIndex raises ConnectComboBox_SelectionChanged, which shows or
                 // hides the settings and firmware tabs for the initial choice.
@@ -233,7 +234,7 @@ namespace ValvaNix
                     }
                     StopBits stopBits = PulseWidthCalibrationToolingApp.Utils.Str2StopBits(stopbits);
                     Parity parity1 = PulseWidthCalibrationToolingApp.Utils.Str2Parity(parity);
-                    sensor = new Sensor(port, Convert.ToInt32(baudrate), Convert.ToInt32(databits), frame_interval, slave_number, stopBits, parity1, connectionType.Name);
+                    sensor = new Sensor(port, Convert.ToInt32(baudrate), Convert.ToInt32(databits), slave_number, frame_interval, stopBits, parity1, connectionType.Name);
                     resolution = 2;
                     ConnectButton.Content = "断开连接";
                     ConnectComboBox.IsEnabled = false;
@@ -724,6 +725,7 @@ namespace ValvaNix
         }
         public void RestoreFactoryButton_MouseClicked(object sender, EventArgs e)
         {
+            sensor?.SensoRestoreSettings();
         }
         public void SoftResetButton_MouseClicked(object sender, EventArgs e)
         {

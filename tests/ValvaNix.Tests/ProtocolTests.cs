@@ -37,6 +37,7 @@ namespace ValvaNix.Tests
 
         [Theory]
         [InlineData(36, 1)]
+        [InlineData(37, 0)]
         public void SettingsReplyIsParsedAndReadsTheProtocolByteOnlyWhenSent(int payloadLength, int expectedProtocol)
         {
             byte[] payload = new byte[payloadLength];
