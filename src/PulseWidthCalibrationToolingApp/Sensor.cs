@@ -631,8 +631,7 @@ namespace PulseWidthCalibrationToolingApp
                     int Id = (message.data[4] | (message.data[5] << 8));
                     bool State = message.data[6] == 0x01;
                     int Frequency = (message.data[7] | (message.data[8] << 8));
-                    // Resolution is read from the same bytes as Frequency.
-                    int Resolution = (message.data[7] | (message.data[8] << 8));
+                    int Resolution = message.data[9];
 
                     handler(State, BaudRate, Frequency, Resolution, Id);
                 }
@@ -1962,7 +1961,7 @@ namespace PulseWidthCalibrationToolingApp
                             int datalength = rxbuf[i + 2];
                             int remainlength = i + datalength;
                             // 数据包还没收完，继续收数据
-                            while (rxbuf.Length < (i + datalength))
+                            while (rxbuf.Length < (i + datalength) && !is_serial_closing)
                             {
                                 int currbufflen = rxbuf.Length;
                                 int BytesToRead = sensor_port.BytesToRead;
@@ -1985,14 +1984,16 @@ namespace PulseWidthCalibrationToolingApp
                             {
                                 if (cur_frame.Last() == (byte)'Z')
                                 {
-                                    // This branch only edits the local copy of the buffer that is
-                                    // then scanned.
-                                    List<byte> result = cur_frame.ToList();
+                                    // A checksum of 0x5A would pair with the next frame's header,
+                                    // so the frame is cut from the buffer and the scan goes on at
+                                    // the byte that now follows it.
+                                    List<byte> result = rxbuf.ToList();
                                     result.RemoveRange(i, cnt);
                                     rxbuf = result.ToArray();
+                                    i--;
                                 }
                                 //数据位
-                                byte[] buff = cur_frame.Concat(new byte[128 - cnt]).ToArray();
+                                byte[] buff = cur_frame.Concat(new byte[Math.Max(128 - cnt, 0)]).ToArray();
                                 CommandStruct data = (CommandStruct)Utils.BytesToStruct(buff, typeof(CommandStruct));
 
                                 //根据帧格式，帧长度最长为128
@@ -2052,8 +2053,8 @@ namespace PulseWidthCalibrationToolingApp
                                                         false);
                                                 }
                                             }
-                                            //如果接收到的不是上传数据，就将命令队列里的命令删除
-                                            if (data.cmd_type != 0x20 && data.cmd_type != 0x41 && send_queue.Count > 0)
+                                            //如果接收到的是队首命令的应答，就将该命令从队列删除
+                                            if (data.cmd_type != 0x20 && data.cmd_type != 0x41 && send_queue.TryPeek(out CommandEntity head) && head.pack.cmd == data.cmd_type)
                                             {
                                                 CommandEntity tmp;
                                                 send_queue.TryDequeue(out tmp);
@@ -2119,9 +2120,6 @@ namespace PulseWidthCalibrationToolingApp
                     {
                         byte[] rxbuf = new byte[ByteToRead];
                         this.sensor_port.Read(rxbuf, 0, ByteToRead);
-                        // Releasing here lets the transmit loop send the next query without
-                        // waiting for its 200 ms timeout.
-                        sem.Release();
 
                         //crc校验
                         int checksum = (rxbuf[rxbuf.Length - 1] << 8) | rxbuf[rxbuf.Length - 2];
@@ -2205,11 +2203,15 @@ namespace PulseWidthCalibrationToolingApp
                                 }
                             }
                         }
+                        // Releasing here lets the transmit loop send the next query without
+                        // waiting for its 200 ms timeout. It comes after the parse, because a
+                        // release when the count is already full throws.
+                        sem.Release();
                     }
-                    else
+                    else if (ByteToRead > 11)
                     {
-                        // Partial or oversized input is dropped so the next 11-byte reply starts
-                        // at a clean buffer.
+                        // A partial reply stays in the buffer until the rest arrives. Oversized
+                        // input is dropped so the next 11-byte reply starts at a clean buffer.
                         sensor_port.DiscardInBuffer();
                     }
                 }
@@ -3235,24 +3237,28 @@ namespace PulseWidthCalibrationToolingApp
                 MainWindow.getInstance().UpdateSensorDataPlot(fDistance, 0.0f, fVelocity, 0.0f, 0.0f);
                 MainWindow.getInstance().UpdateSensorData(fDistance, fVelocity, 0.0, 0.0, 0.0);
 
-                cache.Add(
-                      new UploadData(
-                      this.UploadDataCount++,
-                      fDistance,
-                      fVelocity,
-                      0.0f,
-                      0.0f,
-                      0.0f
-                      )
-                    );
-
-                //如果内存中的数据超过 100MB，那么就删除前 1MB
-                if (cache.Count * Marshal.SizeOf(typeof(UploadData)) >= this.maxCacheSize)
+                // 各上报帧在各自的线程池任务中处理，缓存的增删与计数须加锁
+                lock (cache)
                 {
-                    // This counts entries per MiB, using integer division of 1048576 by the entry
-                    // size.
-                    int count = (int)(1048576 / Marshal.SizeOf(typeof(UploadData)));
-                    cache.RemoveRange(0, (int)count);
+                    cache.Add(
+                          new UploadData(
+                          this.UploadDataCount++,
+                          fDistance,
+                          fVelocity,
+                          0.0f,
+                          0.0f,
+                          0.0f
+                          )
+                        );
+
+                    //如果内存中的数据超过 100MB，那么就删除前 1MB
+                    if (cache.Count * Marshal.SizeOf(typeof(UploadData)) >= this.maxCacheSize)
+                    {
+                        // This counts entries per MiB, using integer division of 1048576 by the entry
+                        // size.
+                        int count = (int)(1048576 / Marshal.SizeOf(typeof(UploadData)));
+                        cache.RemoveRange(0, (int)count);
+                    }
                 }
             });
 
@@ -3286,22 +3292,25 @@ namespace PulseWidthCalibrationToolingApp
                 MainWindow.getInstance().UpdateSensorDataPlot(fDistance, fPulseWidth, fVelocity, fAPD_Temperature, fHvVoltage);
                 MainWindow.getInstance().UpdateSensorData(fDistance, fVelocity, fPulseWidth, fHvVoltage, fAPD_Temperature);
 
-                cache.Add(
-                      new UploadData(
-                      this.UploadDataCount++,
-                      fDistance,
-                      fVelocity,
-                      fPulseWidth,
-                      fAPD_Temperature,
-                      fHvVoltage
-                      )
-                    );
-
-                //如果内存中的数据超过 100MB，那么就删除前 1MB
-                if (cache.Count * Marshal.SizeOf(typeof(UploadData)) >= this.maxCacheSize)
+                lock (cache)
                 {
-                    int count = (int)(1048576 / Marshal.SizeOf(typeof(UploadData)));
-                    cache.RemoveRange(0, (int)count);
+                    cache.Add(
+                          new UploadData(
+                          this.UploadDataCount++,
+                          fDistance,
+                          fVelocity,
+                          fPulseWidth,
+                          fAPD_Temperature,
+                          fHvVoltage
+                          )
+                        );
+
+                    //如果内存中的数据超过 100MB，那么就删除前 1MB
+                    if (cache.Count * Marshal.SizeOf(typeof(UploadData)) >= this.maxCacheSize)
+                    {
+                        int count = (int)(1048576 / Marshal.SizeOf(typeof(UploadData)));
+                        cache.RemoveRange(0, (int)count);
+                    }
                 }
             });
 

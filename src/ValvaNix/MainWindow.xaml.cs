@@ -893,7 +893,10 @@ namespace ValvaNix
                 try
                 {
                     // Errors while writing the CSV are ignored, and no message is shown.
-                    Utils.SaveFile(sensor.cache, saveFileDialog.FileName);
+                    lock (sensor.cache)
+                    {
+                        Utils.SaveFile(sensor.cache, saveFileDialog.FileName);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -981,7 +984,10 @@ namespace ValvaNix
             {
                 DataPlot.Plot.Clear();
                 DataPlot.Refresh();
-                sensor.cache.Clear();
+                lock (sensor.cache)
+                {
+                    sensor.cache.Clear();
+                }
             }
         }
 
@@ -1021,7 +1027,8 @@ namespace ValvaNix
                 // Cached points are matched by their stored `index`, not by list position.
                 // Consecutive matches are joined, starting at i=1, so fewer than two points draw
                 // nothing.
-                var mylist = sensor.cache.FindAll(x => x.index <= xMaxLimited && x.index >= ((xMinLimited - 100) > 0 ? (xMinLimited - 100) : 0));
+                List<UploadData> mylist;
+                lock (sensor.cache) mylist = sensor.cache.FindAll(x => x.index <= xMaxLimited && x.index >= ((xMinLimited - 100) > 0 ? (xMinLimited - 100) : 0));
                 for (int i = 1; i < mylist.Count; i++) 
                 {
                     if (this.PositionCheckBox.IsChecked == true)
@@ -1153,7 +1160,8 @@ namespace ValvaNix
                     DataPlot.Plot.Clear();
                     DataPlot.Refresh();
 
-                    var mylist = sensor.cache.FindAll(x => x.index <= xMaxLimited && x.index >= ((xMinLimited - 100) > 0? (xMinLimited - 100) : 0));
+                    List<UploadData> mylist;
+                    lock (sensor.cache) mylist = sensor.cache.FindAll(x => x.index <= xMaxLimited && x.index >= ((xMinLimited - 100) > 0? (xMinLimited - 100) : 0));
                     for (int i = 1; i < mylist.Count; i++)
                     {
                         if (this.PositionCheckBox.IsChecked == true)
