@@ -501,7 +501,7 @@ namespace ValvaNix
                                     new Coordinates(plotX, cache[^1].Item4)
                                 );
                             newPlot.LineWidth = 1;
-                            newPlot.Color = Color.FromHex("FFD460");
+                            newPlot.Color = Color.FromHex("6A2C70");
                             te_plots.Add(newPlot);
                         }
                         if (this.TempCheckBox.IsChecked != this.show_te_data_checked)
@@ -523,7 +523,7 @@ namespace ValvaNix
                                     new Coordinates(plotX, cache[^1].Item5)
                                 );
                             newPlot.LineWidth = 1;
-                            newPlot.Color = Color.FromHex("6A2C70");
+                            newPlot.Color = Color.FromHex("FFD460");
                             hv_plots.Add(newPlot);
                         }
                         if (this.HvCheckBox.IsChecked != this.show_hv_data_checked)
@@ -674,7 +674,7 @@ namespace ValvaNix
                 PulseWidthCalibrationToolingApp.Utils.Dialog(msg, PulseWidthCalibrationToolingApp.Utils.InfoType.WARN);
                 return;
             }
-            string can_ids = CanIDText.Text.Replace("0x", "");
+            string can_ids = CanIDText.Text.Replace("0x", "").PadLeft(4, '0');
            
             if (Double.TryParse(CanBaudRatesBox.SelectedItem.ToString().Replace("kbps", ""), out can_baudrate)){
                 bool can_enable_status = CanEnableBox.SelectedItem.ToString() == "打开";
@@ -682,7 +682,7 @@ namespace ValvaNix
                 byte[] can_id_bytes = Utils.Hex2Bytes(can_ids);
 
                 // Rebuilds the id from the first two bytes, high byte first. For example, "0184"
-                // gives (0x01<<8)|0x84 = 388. Fewer than two hex bytes would index past the array.
+                // gives (0x01<<8)|0x84 = 388. A shorter id is padded with leading zeros above.
                 int can_id = (can_id_bytes[0] << 0x08) | (can_id_bytes[1] & 0xFF);
                 // The CAN baud text is in kbps with decimals, for example "500.000kbps". It is
                 // sent to the sensor in bps: 500.000 * 1000 = 500000.
@@ -828,18 +828,17 @@ namespace ValvaNix
                             while (count > 0);
 
                             // count reaches 0 only when all three attempts failed. That cancels
-                            // the token, which runs the reset callback, and stops the block loop.
+                            // the token, which runs the reset callback, and ends the upload.
                             if (count <= 0)
                             {
                                 cts.Cancel();
                                 PulseWidthCalibrationToolingApp.Utils.Dialog("固件升级失败", PulseWidthCalibrationToolingApp.Utils.InfoType.ERROR);
-                                break;
+                                return;
                             }
 
-                            // Progress is reported before dataSend advances, so it shows the bytes
-                            // confirmed before this block. For example, for a 256-byte file the
-                            // steps read 0%, 25%, 50%, 75%, and 100% is never shown.
-                            UpdateFirmwareProgressBar((float)dataSend / binaryData.Length * 100, "固件下载中");
+                            // Progress counts the bytes confirmed up to and including this block.
+                            // For example, for a 256-byte file the steps read 25%, 50%, 75%, 100%.
+                            UpdateFirmwareProgressBar((float)(dataSend + binaryDataBlocks[i].Count) / binaryData.Length * 100, "固件下载中");
 
                             //更新固件偏移量
                             dataSend += binaryDataBlocks[i].Count;
@@ -848,8 +847,6 @@ namespace ValvaNix
                             Firmware_Donwload_Offset = dataSend;
                         }
 
-                        // The verify command is still sent after a failed block, because the
-                        // failure path only breaks out of the loop.
                         Firmware_Donwload_Offset = 0;
                         //向下位机发出验证下载数据指令
                         getInstance().sensor.VerifyFirmwareData(binaryData.Length, Firmware_Download_CRC);
@@ -892,7 +889,6 @@ namespace ValvaNix
             {
                 try
                 {
-                    // Errors while writing the CSV are ignored, and no message is shown.
                     lock (sensor.cache)
                     {
                         Utils.SaveFile(sensor.cache, saveFileDialog.FileName);
@@ -900,7 +896,7 @@ namespace ValvaNix
                 }
                 catch (Exception ex)
                 {
-
+                    Utils.Dialog(ex.Message, Utils.InfoType.ERROR);
                 }
             }
         }
