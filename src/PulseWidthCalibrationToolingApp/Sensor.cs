@@ -2248,11 +2248,16 @@ namespace PulseWidthCalibrationToolingApp
                 is_serial_listening = true;
                 try
                 {
+                    // A word only partly received stays in the buffer until the rest arrives.
+                    if (sensor_port.BytesToRead < 4)
+                    {
+                        return;
+                    }
                     byte[] rxbuf = new byte[sensor_port.BytesToRead];
 
                     this.sensor_port.Read(rxbuf, 0, rxbuf.Length);
 
-                    // Only a read of exactly 4 bytes is used. Any other amount is read and
+                    // Only a read of exactly 4 bytes is used. A larger amount is read and
                     // dropped.
                     if (rxbuf.Length == 4)
                     {
